@@ -214,6 +214,11 @@ namespace RoR2
                 Destroy(instance.gameObject);
             }
 
+            foreach (CharacterMaster master in CharacterMaster.readOnlyInstancesList.ToArray())
+            {
+                Destroy(master.gameObject);
+            }
+
             GameObject.UnloadScene();
             NetworkServer.connections.Clear();
             NetworkServer.localConnections.Clear();
