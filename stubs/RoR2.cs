@@ -687,12 +687,15 @@ namespace RoR2
     public static class Console
     {
         /// <summary>
-        /// Runs the [ConCommand] named by the line's first word, for its sender.
+        /// Runs the [ConCommand] named by the line's first word, for its sender. Commands are looked
+        /// for in the assemblies that build on the game.
         /// </summary>
         public static void SubmitCmd(NetworkUser sender, string cmd)
         {
             string name = cmd.Trim().Split(' ')[0];
-            MethodInfo command = AppDomain.CurrentDomain.GetAssemblies().SelectMany(Types)
+            string game = typeof(Console).Assembly.GetName().Name;
+            MethodInfo command = AppDomain.CurrentDomain.GetAssemblies()
+                .Where(assembly => assembly.GetReferencedAssemblies().Any(reference => reference.Name == game)).SelectMany(assembly => assembly.GetTypes())
                 .SelectMany(type => type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                 .FirstOrDefault(method => method.GetCustomAttributes<ConCommandAttribute>().Any(attribute => attribute.commandName == name));
 
@@ -703,18 +706,6 @@ namespace RoR2
             }
 
             command.Invoke(null, new object[] { new ConCommandArgs { sender = sender } });
-        }
-
-        private static IEnumerable<Type> Types(Assembly assembly)
-        {
-            try
-            {
-                return assembly.GetTypes();
-            }
-            catch (ReflectionTypeLoadException ex)
-            {
-                return ex.Types.Where(type => type != null);
-            }
         }
     }
 
