@@ -295,7 +295,7 @@ namespace RoR2
             }
 
             GameObject.UnloadScene();
-            SceneCatalog.mostRecentSceneDef = new SceneDef { name = sceneName, cachedName = sceneName };
+            SceneCatalog.mostRecentSceneDef = new SceneDef { cachedName = sceneName };
 
             for (int i = 0; i < placed.Length; i++)
             {

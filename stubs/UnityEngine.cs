@@ -27,8 +27,6 @@ namespace UnityEngine
         /// </summary>
         public static implicit operator bool(Object obj) => obj != null && !obj.destroyed;
 
-        public override string ToString() => name;
-
         /// <summary>
         /// Copies the hierarchy with new components of the same types and their public fields;
         /// references into the copied hierarchy point at the copies. The copy is live in the scene.
@@ -710,9 +708,7 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
 
-        public Rect rect { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
     }
 }
 
