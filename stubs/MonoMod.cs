@@ -9,22 +9,11 @@ using System.Reflection;
 
 namespace MonoMod.RuntimeDetour
 {
-    public class Hook : IDisposable
+    public class Hook
     {
         private static readonly Dictionary<RuntimeMethodHandle, List<Delegate>> hooks = new Dictionary<RuntimeMethodHandle, List<Delegate>>();
 
-        private readonly MethodBase from;
-
-        private readonly Delegate to;
-
-        public Hook(MethodBase from, Delegate to)
-        {
-            this.from = from;
-            this.to = to;
-            Chain(from).Add(to);
-        }
-
-        public void Dispose() => Chain(from).Remove(to);
+        public Hook(MethodBase from, Delegate to) => Chain(from).Add(to);
 
         private static List<Delegate> Chain(MethodBase method) =>
             hooks.TryGetValue(method.MethodHandle, out List<Delegate> chain) ? chain : hooks[method.MethodHandle] = new List<Delegate>();

@@ -6,7 +6,6 @@ using BepInEx.Bootstrap;
 using RiskOfOptions;
 using RoR2;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
 using Xunit;
 using Console = System.Console;
@@ -56,7 +55,7 @@ namespace Tests
             return Enumerable.Range(1, players).Select(i => run.AddPlayer("P" + i)).ToArray();
         }
 
-        public static SpawnCard Card(string path) => Addressables.LoadAssetAsync<SpawnCard>($"RoR2/{path}.asset").WaitForCompletion();
+        public static SpawnCard Card(string path) => PrivatePrefabs.Load($"RoR2/{path}.asset");
 
         /// <summary>
         /// A stage of the cards, with the placed purchasables, after its first frame.
