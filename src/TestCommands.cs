@@ -82,7 +82,7 @@ namespace ArtifactOfParallel
         [ConCommand(commandName = "parallel_debug", helpText = "Lists the private objects that exist on this game, their owner and whether they're hidden here.")]
         private static void DebugList(ConCommandArgs args)
         {
-            ParallelOwner[] owners = Object.FindObjectsOfType<ParallelOwner>();
+            ParallelOwner[] owners = Object.FindObjectsOfType<ParallelOwner>(true);
             ArtifactOfParallelPlugin.Log.LogInfo($"parallel_debug: server={NetworkServer.active} client={NetworkClient.active} objects={owners.Length}");
             foreach (ParallelOwner owner in owners)
             {

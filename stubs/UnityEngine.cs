@@ -92,10 +92,10 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Active objects in the scene only, never prefab assets.
+        /// Objects in the scene only, never prefab assets; inactive ones only when asked.
         /// </summary>
-        public static T[] FindObjectsOfType<T>() =>
-            GameObject.all.Where(obj => obj.live).SelectMany(obj => obj.components.OfType<T>()).ToArray();
+        public static T[] FindObjectsOfType<T>(bool includeInactive = false) =>
+            GameObject.all.Where(obj => includeInactive ? !obj.destroyed && obj.scene.isLoaded : obj.live).SelectMany(obj => obj.components.OfType<T>()).ToArray();
 
         public static void DontDestroyOnLoad(Object target) => ((target as Component)?.gameObject ?? (GameObject)target).persistent = true;
     }

@@ -136,13 +136,15 @@ namespace Tests
             NetworkUser[] players = Game.Start(2);
             Game.Chest(players[1]);
             Game.Chest(null);
+            // Switched off, as a client's scene object is once the server stops showing it there.
+            Game.Chest(players[1]).gameObject.SetActive(false);
 
             string log = Game.Output(() => Console.SubmitCmd(players[0], "parallel_debug"));
 
-            Assert.Contains("parallel_debug: server=True client=True objects=2", log);
+            Assert.Contains("parallel_debug: server=True client=True objects=3", log);
             Assert.Matches("Chest1\\(Clone\\) netId=\\d+ private=True owner=P2 .* hidden=True renderersOn=0 observers=1", log);
             Assert.Matches("Chest1\\(Clone\\) netId=\\d+ private=False owner=none .* hidden=False renderersOn=2 observers=2", log);
-            Assert.Contains("parallel_debug: 2 private-type objects here", log);
+            Assert.Contains("parallel_debug: 3 private-type objects here", log);
         }
     }
 }
