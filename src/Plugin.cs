@@ -8,7 +8,6 @@ using R2API.Utils;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
-using InteractabilityBase = RoR2.Interactability;
 
 namespace ArtifactOfParallel
 {
@@ -115,7 +114,7 @@ namespace ArtifactOfParallel
 				new System.Func<System.Func<SpecialObjectAttributes, bool>, SpecialObjectAttributes, bool>(SpecialObjectAttributes_isTargetable));
 		}
 
-		private static InteractabilityBase PurchaseInteraction_GetInteractability(On.RoR2.PurchaseInteraction.orig_GetInteractability orig, PurchaseInteraction self, Interactor activator)
+		private static Interactability PurchaseInteraction_GetInteractability(On.RoR2.PurchaseInteraction.orig_GetInteractability orig, PurchaseInteraction self, Interactor activator)
 		{
 			// Objects that have no ParallelOwner keep vanilla behaviour unchanged.
 			if (self.TryGetComponent<ParallelOwner>(out var owner))
@@ -126,7 +125,7 @@ namespace ArtifactOfParallel
 						$"Interact: refused {ActorName(activator)} on {self.name} (owner {owner.OwnerName()})");
 					// Disabled hides the prompt completely rather than showing it greyed out as
 					// unaffordable.
-					return InteractabilityBase.Disabled;
+					return Interactability.Disabled;
 				}
 
 				// Remote Operation drones are interactors too. Let a drone through only on its
