@@ -215,8 +215,6 @@ namespace ArtifactOfParallel
 
         public string Describe()
         {
-            string owner = OwnerName();
-
             int rendererCount = 0;
 
             foreach (Renderer renderer in Parts<Renderer>(false))
@@ -232,7 +230,7 @@ namespace ArtifactOfParallel
                 ? "-"
                 : identity.observers.Count.ToString();
 
-            return $"{name} netId={netId} private={isPrivate} owner={owner} ownerNetId={ownerNetId} " +
+            return $"{name} netId={netId} private={isPrivate} owner={OwnerName()} ownerNetId={ownerNetId} " +
                    $"visibleToLocal={IsVisibleToLocalPlayer()} hidden={locallyHidden} renderersOn={rendererCount} observers={observerCount} pos={transform.position}";
         }
 

@@ -149,7 +149,7 @@ namespace ArtifactOfParallel
 		{
 			if (DebugLog.Enabled && self.TryGetComponent<ParallelOwner>(out var owner))
 			{
-				DebugLog.Info($"Interact: {ActorName(activator)}{((bool)activator && activator.isRemoteOp ? " (Remote Operation)" : "")} " +
+				DebugLog.Info($"Interact: {ActorName(activator)}{(activator && activator.isRemoteOp ? " (Remote Operation)" : "")} " +
 					$"used {self.name} at {self.transform.position} (owner {owner.OwnerName()}, {(owner.IsPrivate ? "private" : "shared")})");
 			}
 			orig(self, activator);

@@ -15,7 +15,7 @@ namespace ArtifactOfParallel
 
         private static void ModelLocator_Start(On.RoR2.ModelLocator.orig_Start orig, ModelLocator self)
         {
-            orig.Invoke(self);
+            orig(self);
             // Only clients need this; the server and runs without the artifact keep default
             // behaviour.
             if (NetworkServer.active || !ParallelArtifact.Enabled)

@@ -57,10 +57,8 @@ namespace ArtifactOfParallel
                 // The offset can land over a pit on arbitrary terrain, where the chest spawns floating. Step
                 // it onto the nearest ground below, keeping the horizontal offset.
                 Vector3 origin = position + Vector3.up * 5f;
-                Vector3 direction = Vector3.down;
-                float distance = 20f;
                 // With no ground within 20 units the chest keeps the unadjusted position.
-                if (Physics.Raycast(origin, direction, out RaycastHit hit, distance, LayerIndex.world.mask))
+                if (Physics.Raycast(origin, Vector3.down, out RaycastHit hit, 20f, LayerIndex.world.mask))
                 {
                     position = hit.point;
                 }
