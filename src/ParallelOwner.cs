@@ -568,15 +568,15 @@ namespace ArtifactOfParallel
 
             // Delta updates begin with the dirty mask; OnDeserialize reads it back in the same
             // order.
-            uint what = syncVarDirtyBits;
-            writer.WritePackedUInt32(what);
+            uint dirtyBits = syncVarDirtyBits;
+            writer.WritePackedUInt32(dirtyBits);
 
-            if (what != 0u)
+            if (dirtyBits != 0u)
             {
                 WriteState(writer);
             }
 
-            return what != 0u;
+            return dirtyBits != 0u;
         }
 
         public override void OnDeserialize(NetworkReader reader, bool initialState)

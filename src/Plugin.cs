@@ -207,29 +207,29 @@ namespace ArtifactOfParallel
 
 			// For who? Drifter bags act for the player carrying them, TinkerProjectiles for who fired them,
 			// everything else for the local player.
-			bool targetable_;
+			bool allowed;
 			string who;
 			// Outside a scope, the check runs on whichever game evaluates targeting. Inside a
 			// Drifter or Tinker scope, the check runs on the server for the acting player.
 			if (hasDrifterActor)
 			{
-				targetable_ = owner.CanBeUsedBy(drifterActor);
+				allowed = owner.CanBeUsedBy(drifterActor);
 				who = drifterActor ? drifterActor.userName : "unknown player";
 			}
 			else
 			{
-				targetable_ = owner.IsVisibleToLocalPlayer();
+				allowed = owner.IsVisibleToLocalPlayer();
 				who = "local player";
 			}
 
-			if (!targetable_)
+			if (!allowed)
 			{
 				DebugLog.Once($"drifter:{self.GetInstanceID()}:{who}:{hasDrifterActor}",
 					$"Drifter: {self.name} (owner {owner.OwnerName()}) can't be grabbed or Tinkered by {who}" +
 					(hasDrifterActor ? " (server check)" : " (targeting on this game)"));
 			}
 
-			return targetable_;
+			return allowed;
 		}
 
 		private static void DrifterBagController_AssignPassenger(On.RoR2.DrifterBagController.orig_AssignPassenger orig, DrifterBagController self, GameObject passengerObject)
