@@ -18,7 +18,7 @@ namespace ArtifactOfParallel
 	[BepInPlugin(PluginGuid, PluginName, PluginVersion)]
 	[BepInDependency("com.bepis.r2api.content_management", BepInDependency.DependencyFlags.HardDependency)]
 	[BepInDependency("com.bepis.r2api.language", BepInDependency.DependencyFlags.HardDependency)]
-	[BepInDependency("com.rune580.riskofoptions", BepInDependency.DependencyFlags.SoftDependency)]
+	[BepInDependency(RiskOfOptionsCompat.Guid, BepInDependency.DependencyFlags.SoftDependency)]
 	[NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.EveryoneNeedSameModVersion)]
 	public class ArtifactOfParallelPlugin : BaseUnityPlugin
 	{
